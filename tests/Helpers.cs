@@ -90,6 +90,11 @@ namespace Tests
             return target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
         }
 
+        public static void SetField(object target, string name, object value)
+        {
+            target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
+        }
+
         public static int FreePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
@@ -117,10 +122,10 @@ namespace Tests
                 {
                     HttpListenerContext ctx;
                     try { ctx = _listener.GetContext(); } catch { return; }
-                    ThreadPool.QueueUserWorkItem(delegate
+                    new Thread(delegate()
                     {
                         try { handle(ctx); ctx.Response.Close(); } catch { try { ctx.Response.Abort(); } catch { } }
-                    });
+                    }) { IsBackground = true }.Start();
                 }
             }) { IsBackground = true }.Start();
         }

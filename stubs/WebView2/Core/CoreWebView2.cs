@@ -203,7 +203,7 @@ namespace Microsoft.Web.WebView2.Core
 
         private void Load(string uri, bool push)
         {
-            ThreadPool.QueueUserWorkItem(delegate { Fetch(uri, push); });
+            Worker(delegate { Fetch(uri, push); });
         }
 
         private void Fetch(string uri, bool push)
@@ -293,7 +293,7 @@ namespace Microsoft.Web.WebView2.Core
             if (h != null) h(this, e);
             if (e.Cancel) { resp.Close(); return; }
             string path = e.ResultFilePath;
-            ThreadPool.QueueUserWorkItem(delegate
+            Worker(delegate
             {
                 CoreWebView2DownloadState end = CoreWebView2DownloadState.Completed;
                 try
@@ -320,6 +320,11 @@ namespace Microsoft.Web.WebView2.Core
         {
             Match m = Regex.Match(html ?? "", "<title[^>]*>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             return m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value.Trim()) : "";
+        }
+
+        private static void Worker(ThreadStart work)
+        {
+            new Thread(work) { IsBackground = true }.Start();
         }
 
         private void Post(SendOrPostCallback work)
