@@ -11,6 +11,11 @@ case "$what" in
 esac
 bash tools/setup-host.sh
 [ -f "$exe" ] || dotnet build Program.sln -c Release -nologo -v q >&2
+if [ "$what" = browser ]; then
+  # the sing-box stand-in goes where CoreInstaller puts the real core
+  mkdir -p "$(dirname "$exe")/core"
+  cp stubs/sing-box/bin/Release/net48/sing-box.exe "$(dirname "$exe")/core/sing-box.exe"
+fi
 if [ -n "${DISPLAY:-}" ]; then
   exec mono "$exe" "$@"
 else
