@@ -584,7 +584,7 @@ namespace GalteTorSetup
                 SecurityProtocolType.Tls
                 | SecurityProtocolType.Tls11
                 | SecurityProtocolType.Tls12;
-            // Only "/selftest" is handled. The next argument is taken as the report path unless it
+            // "/selftest" is handled first. The next argument is taken as the report path unless it
             // is missing or starts with '/', in which case the report goes to a fixed file in the
             // temp folder.
             for (int i = 0; i < args.Length; i++)
@@ -598,6 +598,24 @@ namespace GalteTorSetup
                     return;
                 }
             }
+            if (!OsSupported())
+            {
+                MessageBox.Show(string.Format(Lang.MsgOldWindows, OsFriendly()), Lang.MsgOldWindowsTitle,
+                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (string.Equals(args[i], "/silent", StringComparison.OrdinalIgnoreCase))
+                {
+                    Environment.ExitCode = Installer.Silent();
+                    return;
+                }
+            }
+            Dpi.Probe();
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new SetupForm());
         }
     }
 
