@@ -45,13 +45,14 @@ namespace Tests
         }
 
         // Starts "mono exe args" in dir; the caller waits or kills.
-        public static Process Start(string exe, string args, string dir, string tmp = null)
+        public static Process Start(string exe, string args, string dir, string tmp = null, string home = null)
         {
             ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args);
             psi.WorkingDirectory = dir;
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
             if (tmp != null) psi.EnvironmentVariables["TMPDIR"] = tmp;
+            if (home != null) psi.EnvironmentVariables["HOME"] = home;
             Process p = Process.Start(psi);
             p.OutputDataReceived += delegate { };
             p.BeginOutputReadLine();
