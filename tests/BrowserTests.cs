@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    // B1, B2 as the exe runs; B4–B6 through HostWindow in this process.
+    // B1–B3 as the exe runs; B4–B6 through HostWindow in this process.
     public class BrowserTests
     {
         static string CopyBrowser()
@@ -41,6 +41,19 @@ namespace Tests
             string report = File.ReadAllText(Path.Combine(dir, "report.txt"));
             Assert.Contains("RESULT:", report);
             Assert.Contains("navigation failed: HostNameNotResolved", report);
+        }
+
+        [Fact]
+        public void B3_NoWebDrawsTheShellWithTheSidebar()
+        {
+            string dir = CopyBrowser();
+            string log = Path.Combine(dir, "app.log");
+            using (var p = Helpers.Start(Path.Combine(dir, "薯条搜索.exe"), "/noweb /side", dir))
+            {
+                bool drawn = Helpers.WaitFor(() => Helpers.ReadShared(log).Contains("noweb: side=True"), 60000);
+                try { p.Kill(); } catch { }
+                Assert.True(drawn, Helpers.ReadShared(log));
+            }
         }
 
         [Fact]

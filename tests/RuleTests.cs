@@ -88,15 +88,18 @@ namespace Tests
         }
 
         [Fact]
-        public void MultiDownloaderReportsAFailureInItsNote()
+        public void MultiDownloaderReportsAFailureInItsNoteAndKeepsAnEarlierFile()
         {
             string dir = Helpers.TempDir();
+            string kept = Path.Combine(dir, "missing.exe");
+            File.WriteAllText(kept, "earlier download");
             using (var site = BlobSite(true, new int[1]))
             {
                 DownloadEntry de = MultiDownloader.DownloadAsync(site.Url + "missing.exe", dir, 8, null).Result;
                 Assert.False(de.Success);
                 Assert.Contains("404", de.Note);
-                Assert.Empty(Directory.GetFiles(dir));
+                Assert.Equal(new[] { kept }, Directory.GetFiles(dir));
+                Assert.Equal("earlier download", File.ReadAllText(kept));
             }
         }
 

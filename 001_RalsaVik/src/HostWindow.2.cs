@@ -777,6 +777,7 @@ namespace RalsaVik
                         }
                     }
                 }
+                ApplyProxyToWebRequests();   // 更新检查 / 下载器跟随本次启动的代理
                 // 下次启动生效（本机内核 / 自定义 / 直连 / 旧版保存的手动代理）
                 string loaderArgs = "";
                 if (_proxyEnabled && !string.IsNullOrEmpty(_proxyServer))
@@ -1912,6 +1913,7 @@ namespace RalsaVik
             }
             catch { }
             MessageBox.Show(this, msg, "薯条搜索 - 错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            _reallyExit = true;
             Close();
         }
     }

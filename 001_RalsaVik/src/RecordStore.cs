@@ -164,9 +164,12 @@ namespace RalsaVik
                     }
                 }
                 catch (WebException) { }                  // 不支持 HEAD：直接单流下载
-                de.SavePath = Path.Combine(dir, de.FileName);
                 int parts = (int)Math.Min(Math.Max(1, threads), length / MinPart);
-                if (ranges && length > 0 && parts > 1) Ranged(url, de.SavePath, length, parts, report);
+                if (ranges && length > 0 && parts > 1)
+                {
+                    de.SavePath = Path.Combine(dir, de.FileName);   // SavePath 只在本次开始写文件时设置，失败时只删本次写的
+                    Ranged(url, de.SavePath, length, parts, report);
+                }
                 else length = Single(de, dir, report);
                 de.Bytes = new FileInfo(de.SavePath).Length;
                 if (length > 0 && de.Bytes != length) throw new IOException("文件不完整：" + de.Bytes + " / " + length);
