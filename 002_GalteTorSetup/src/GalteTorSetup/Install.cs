@@ -214,7 +214,7 @@ namespace GalteTorSetup
         /// <summary>
         /// WebView2 环境：已装则直接返回 true；否则下载微软引导器，以 /silent /install 安装后再检测。
         /// </summary>
-        public static bool EnsureWebView2(Action<string> log, Action<int> progress, out string error)
+        public static bool EnsureWebView2(Action<string> log, Action<long, long> progress, out string error)
         {
             error = "";
             string found = RuntimeLocator.Find();
@@ -258,7 +258,7 @@ namespace GalteTorSetup
                             log(string.Format(Lang.LogDownloadPct, pct, done, total));
                         }
                         last = pct;
-                        progress(pct);
+                        progress(done, total);
                     }
                 }
                 log(string.Format(Lang.LogDownloadOk, done, sw.Elapsed.TotalSeconds));
@@ -305,7 +305,7 @@ namespace GalteTorSetup
             Action<string> log = delegate(string line) { sb.AppendLine(line); };
             string dir = RegisteredDir();
             string err;
-            bool ok = EnsureWebView2(log, delegate(int p) { }, out err) && Run(dir, log);
+            bool ok = EnsureWebView2(log, delegate(long done, long total) { }, out err) && Run(dir, log);
             try
             {
                 File.WriteAllText(Path.Combine(Path.GetTempPath(), "galtetor-setup.log"), sb.ToString(), new UTF8Encoding(false));

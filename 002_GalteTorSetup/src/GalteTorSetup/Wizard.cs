@@ -78,7 +78,7 @@ namespace GalteTorSetup
             _browse.Click += delegate { Browse(); };
             _box.Controls.Add(_dir);
             _box.Controls.Add(_browse);
-            _bar.SetBounds(Dpi.Px(32), Dpi.Px(250), Dpi.Px(576), Dpi.Px(6));
+            _bar.SetBounds(Dpi.Px(32), Dpi.Px(280), Dpi.Px(576), Dpi.Px(6));
             _logView.SetBounds(Dpi.Px(32), Dpi.Px(130), Dpi.Px(576), Dpi.Px(250));
             _logView.Multiline = true;
             _logView.ReadOnly = true;
@@ -102,7 +102,7 @@ namespace GalteTorSetup
                 Clipboard.SetText(_log.ToString());
                 MessageBox.Show(this, Lang.MsgCopied, Lang.P5Title, MessageBoxButtons.OK, MessageBoxIcon.Information);
             };
-            _cancel.SetBounds(Dpi.Px(24), Dpi.Px(412), Dpi.Px(90), Dpi.Px(36));
+            _cancel.SetBounds(Dpi.Px(288), Dpi.Px(412), Dpi.Px(90), Dpi.Px(36));
             _cancel.Text = Lang.BtnCancel;
             _cancel.Click += delegate { Close(); };
             _back.SetBounds(Dpi.Px(386), Dpi.Px(412), Dpi.Px(110), Dpi.Px(36));
@@ -207,6 +207,19 @@ namespace GalteTorSetup
             }
             _log.AppendLine(line);
             _logView.AppendText(line + "\r\n");
+            // 第 4 页状态栏跟随安装步骤
+            if (line == Lang.LogPayload)
+            {
+                _status.Text = Lang.StatusExtracting;
+            }
+            else if (line == Lang.LogShortcut)
+            {
+                _status.Text = Lang.StatusShortcut;
+            }
+            else if (line == Lang.LogRegistry)
+            {
+                _status.Text = Lang.StInstalling;
+            }
         }
 
         private void ToggleLog(bool on)
@@ -236,9 +249,14 @@ namespace GalteTorSetup
                     });
                 }
                 string err;
-                bool ok = Installer.EnsureWebView2(Log, delegate(int p)
+                bool ok = Installer.EnsureWebView2(Log, delegate(long done, long total)
                 {
-                    BeginInvoke((MethodInvoker)delegate { _bar.Style = ProgressBarStyle.Continuous; _bar.Value = p; });
+                    BeginInvoke((MethodInvoker)delegate
+                    {
+                        _bar.Style = ProgressBarStyle.Continuous;
+                        _bar.Value = total > 0 ? (int)(done * 100 / total) : 0;
+                        _status.Text = string.Format(Lang.StatusDownloadFmt, done / 1024 + " KB", total > 0 ? total / 1024 + " KB" : "?");
+                    });
                 }, out err);
                 BeginInvoke((MethodInvoker)delegate
                 {
@@ -251,9 +269,9 @@ namespace GalteTorSetup
                     _cancel.Visible = ok;
                     if (ok)
                     {
-                        _body.Text = !string.IsNullOrEmpty(found)
-                            ? string.Format(Lang.P2Found, found)
-                            : Lang.P2Installed;
+                        _body.Text = string.IsNullOrEmpty(found)
+                            ? Lang.P2Installed
+                            : (found.Trim().Length > 0 ? string.Format(Lang.P2Found, found) : Lang.P2FoundNoVer);
                         _status.Text = "";
                         return;
                     }
