@@ -16,20 +16,26 @@ namespace Tests
             return dir;
         }
 
-        [Fact]
-        public void B1_StartFallsBackToTheNativeToolbar()
+        // Runs a copy of the browser with args until its app.log holds line (60 s at most); returns the log.
+        static string RunUntilLogged(string args, string line)
         {
             string dir = CopyBrowser();
             string log = Path.Combine(dir, "app.log");
-            using (var p = Helpers.Start(Path.Combine(dir, "薯条搜索.exe"), "", dir))
+            using (var p = Helpers.Start(Path.Combine(dir, "薯条搜索.exe"), args, dir))
             {
-                bool restored = Helpers.WaitFor(() => Helpers.ReadShared(log).Contains("native chrome restored"), 60000);
+                Helpers.WaitFor(() => Helpers.ReadShared(log).Contains(line), 60000);
                 try { p.Kill(); } catch { }
-                string text = Helpers.ReadShared(log);
-                Assert.True(restored, text);
-                Assert.Contains("--- start pid=", text);
-                Assert.Contains("core ready", text);
+                return Helpers.ReadShared(log);
             }
+        }
+
+        [Fact]
+        public void B1_StartFallsBackToTheNativeToolbar()
+        {
+            string text = RunUntilLogged("", "native chrome restored");
+            Assert.Contains("native chrome restored", text);
+            Assert.Contains("--- start pid=", text);
+            Assert.Contains("core ready", text);
         }
 
         [Fact]
@@ -46,14 +52,7 @@ namespace Tests
         [Fact]
         public void B3_NoWebDrawsTheShellWithTheSidebar()
         {
-            string dir = CopyBrowser();
-            string log = Path.Combine(dir, "app.log");
-            using (var p = Helpers.Start(Path.Combine(dir, "薯条搜索.exe"), "/noweb /side", dir))
-            {
-                bool drawn = Helpers.WaitFor(() => Helpers.ReadShared(log).Contains("noweb: side=True"), 60000);
-                try { p.Kill(); } catch { }
-                Assert.True(drawn, Helpers.ReadShared(log));
-            }
+            Assert.Contains("noweb: side=True", RunUntilLogged("/noweb /side", "noweb: side=True"));
         }
 
         [Fact]
