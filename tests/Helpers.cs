@@ -40,8 +40,14 @@ namespace Tests
             {
                 string dst = Path.Combine(to, f.Substring(from.Length + 1));
                 Directory.CreateDirectory(Path.GetDirectoryName(dst));
-                File.Copy(f, dst, true);
+                CopyFile(f, dst);
             }
+        }
+
+        // Not File.Copy: here Mono's native CopyFile under it was seen to hang at full CPU.
+        public static void CopyFile(string from, string to)
+        {
+            File.WriteAllBytes(to, File.ReadAllBytes(from));
         }
 
         // Starts "mono exe args" in dir; the caller waits or kills.

@@ -14,7 +14,7 @@ namespace Tests
         static void PutCore(string baseDir)
         {
             Directory.CreateDirectory(Path.Combine(baseDir, "core"));
-            File.Copy(SingBox, Path.Combine(baseDir, "core", "sing-box.exe"), true);
+            Helpers.CopyFile(SingBox, Path.Combine(baseDir, "core", "sing-box.exe"));
         }
 
         [Fact]

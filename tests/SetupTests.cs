@@ -35,17 +35,14 @@ namespace Tests
         [Fact]
         public void S2_WizardInstallsThroughItsOwnButtons()
         {
+            // Mono's WinForms serves one UI thread in a process: the wizard shows on the browser's (see Browser).
             string dir = Path.Combine(Helpers.TempDir(), "薯条搜索");
-            Form form = null;
-            var th = new Thread(delegate()
+            Form form = (Form)Browser.Open().Do(() =>
             {
-                form = (Form)Activator.CreateInstance(Type.GetType("GalteTorSetup.SetupForm, 薯条搜索2.0.8", true), true);
-                Application.Run(form);
+                Form f = (Form)Activator.CreateInstance(Type.GetType("GalteTorSetup.SetupForm, 薯条搜索2.0.8", true), true);
+                f.Show();
+                return f;
             });
-            th.SetApartmentState(ApartmentState.STA);
-            th.IsBackground = true;
-            th.Start();
-            Assert.True(Helpers.WaitFor(() => form != null && form.IsHandleCreated && form.Visible, 30000));
             Func<object> page = () => form.Invoke((Func<object>)(() => Helpers.Field(form, "_page")));
             Action next = () => form.Invoke((Action)(() => ((Button)Helpers.Field(form, "_next")).PerformClick()));
             Func<bool> nextEnabled = () => (bool)form.Invoke((Func<bool>)(() => ((Button)Helpers.Field(form, "_next")).Enabled));
@@ -60,7 +57,7 @@ namespace Tests
             Assert.True(Helpers.WaitFor(() => (int)page() == 4, 60000));
             form.Invoke((Action)(() => ((CheckBox)Helpers.Field(form, "_run")).Checked = false));
             next();
-            Assert.True(th.Join(10000));
+            Assert.True(Helpers.WaitFor(() => form.IsDisposed, 10000));
             Assert.True(File.Exists(Path.Combine(dir, "薯条搜索.exe")));
             Assert.True(File.Exists(Path.Combine(dir, "runtimes", "win-x64", "native", "WebView2Loader.dll")));
         }

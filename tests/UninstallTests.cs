@@ -17,8 +17,8 @@ namespace Tests
         {
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "apps-" + id, "薯条搜索");
             Directory.CreateDirectory(Path.Combine(dir, "UserData"));
-            File.Copy(Uninstaller, Path.Combine(dir, "uninstall.exe"), true);
-            File.Copy(Path.Combine(Helpers.Build("001_RalsaVik"), "薯条搜索.exe"), Path.Combine(dir, "薯条搜索.exe"), true);
+            Helpers.CopyFile(Uninstaller, Path.Combine(dir, "uninstall.exe"));
+            Helpers.CopyFile(Path.Combine(Helpers.Build("001_RalsaVik"), "薯条搜索.exe"), Path.Combine(dir, "薯条搜索.exe"));
             File.WriteAllText(Path.Combine(dir, ".shutiao-install"), "installId=" + id + "\r\ninstallDir=" + dir + "\r\n");
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(UninstallKey))
             {
