@@ -55,10 +55,11 @@ namespace GalteTorSetup
                     }
                     // The resource is copied into a MemoryStream before the Bitmap is built,
                     // because GDI+ requires the source stream to stay open for the bitmap's
-                    // lifetime. The resource stream can then be disposed here.
+                    // lifetime. The MemoryStream is kept open with the cached bitmap; the
+                    // resource stream can then be disposed here.
                     using (stream)
-                    using (MemoryStream ms = new MemoryStream())
                     {
+                        MemoryStream ms = new MemoryStream();
                         stream.CopyTo(ms);
                         ms.Position = 0L;
                         _img = new Bitmap(ms);
@@ -440,7 +441,7 @@ namespace GalteTorSetup
                 // then slides from fully off the left edge to fully off the right. For example,
                 // with Width 400 the block is 100 and phase 0.5 gives start = -100 + 0.5 * 500 =
                 // 150.
-                double phase = Environment.TickCount % 1400 / 1400d;
+                double phase = (Environment.TickCount & int.MaxValue) % 1400 / 1400d;
                 int start = (int)(-block + phase * (Width + block));
                 // The block is clipped to the control. When it lies entirely outside, nothing is
                 // drawn beyond the background.
