@@ -78,6 +78,10 @@ namespace Tests
             File.Delete(Path.Combine(dir, "薯条搜索.exe"));
             Assert.Equal("目录内没有 薯条搜索.exe", Gate(dir));
 
+            dir = LayOut(Guid.NewGuid().ToString());
+            Directory.CreateDirectory(Path.Combine(dir, "UserData-old"));
+            Assert.Equal("目录内还有 1 个与本程序无关的条目，删除会误伤其他文件：UserData-old", Gate(dir));
+
             string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             Assert.StartsWith("这是系统或个人目录", Gate(home));
             Assert.True(Directory.Exists(dir));

@@ -21,7 +21,7 @@ namespace GalteTorUninstall
 
         // 安装目录内允许被删除的条目
         private static readonly string[] AllowedEntries = new string[] {
-            "薯条搜索.exe", "uninstall.exe", "Microsoft.Web.WebView2.", "WebView2Loader.dll",
+            "薯条搜索.exe", "薯条搜索.exe.config", "uninstall.exe", "Microsoft.Web.WebView2.", "WebView2Loader.dll",
             "runtimes", "ui", "core", "favicon.ico", "app.ico", "page.html", "UserData",
             ".shutiao-install", ".薯条搜索.install", "app.log", "version.txt"
         };
@@ -113,9 +113,9 @@ namespace GalteTorUninstall
         // 结束本程序及 WebView2 子进程（按可执行文件名匹配）
         private static void KillWebView2Children()
         {
-            // These are matched by image name, so every process with these names for the current
-            // user is ended, not only those tied to this install.
-            string[] names = new string[] { "薯条搜索.exe", "msedgewebview2.exe" };
+            // The app is matched by image name and ended with its process tree (/t), so only the
+            // WebView2 processes it started go with it; other apps' WebView2 processes are left.
+            string[] names = new string[] { "薯条搜索.exe" };
             int i;
             for (i = 0; i < names.Length; i = i + 1)
             {
@@ -123,7 +123,7 @@ namespace GalteTorUninstall
                 {
                     ProcessStartInfo psi = new ProcessStartInfo();
                     psi.FileName = "taskkill.exe";
-                    psi.Arguments = "/f /im \"" + names[i] + "\"";
+                    psi.Arguments = "/f /t /im \"" + names[i] + "\"";
                     psi.UseShellExecute = false;
                     psi.CreateNoWindow = true;
                     psi.WindowStyle = ProcessWindowStyle.Hidden;
@@ -157,10 +157,12 @@ namespace GalteTorUninstall
             int i;
             for (i = 0; i < AllowedEntries.Length; i = i + 1)
             {
-                // This is a prefix match, so "Microsoft.Web.WebView2." covers every file that
-                // starts with it, and "runtimes" or "UserData" also accept any name that begins
-                // with those words. Adding a short entry widens what counts as the app's own.
-                if (name.StartsWith(AllowedEntries[i], System.StringComparison.OrdinalIgnoreCase)) { return true; }
+                // An entry ending in "." is a prefix, so "Microsoft.Web.WebView2." covers every file
+                // that starts with it. Any other entry must be the whole name, so a user's "core2"
+                // or "UserData-old" is not taken for the app's own.
+                string a = AllowedEntries[i];
+                if (a.EndsWith(".") ? name.StartsWith(a, System.StringComparison.OrdinalIgnoreCase)
+                    : string.Equals(name, a, System.StringComparison.OrdinalIgnoreCase)) { return true; }
             }
             return false;
         }
@@ -531,10 +533,12 @@ namespace GalteTorUninstall
                 bat.AppendLine("set \"D=" + dir.TrimEnd('\\').Replace("%", "%%") + "\"");
                 // 先让当前进程与可能的 WebView2 退出，再重试删除；脚本自删（使用完整路径 %~f0）
                 bat.AppendLine(":run");
-                // ping with -n 4 gives a delay of about 3 seconds, which lets this uninstaller
-                // exit first.
+                // ping with -n 4 gives a delay of about 3 seconds, repeated while this uninstaller
+                // still runs (its finish dialog may stay open), so it has exited first.
                 bat.AppendLine("ping -n 4 127.0.0.1 >nul");
-                bat.AppendLine("taskkill /f /im msedgewebview2.exe >nul 2>&1");
+                string pid = Process.GetCurrentProcess().Id.ToString();
+                bat.AppendLine("tasklist /nh /fi \"PID eq " + pid + "\" 2>nul | find \"" + pid + "\" >nul && goto run");
+                bat.AppendLine("taskkill /f /t /im 薯条搜索.exe >nul 2>&1");
                 // There are up to 30 rmdir attempts, each followed by about 1 second of ping delay
                 // while the folder still exists.
                 bat.AppendLine("for /l %%i in (1,1,30) do (");
