@@ -314,6 +314,11 @@ namespace RalsaVik {
             } catch { }
         }
 
+        protected override void Dispose(bool disposing) {
+            if (disposing) { _timer.Dispose(); if (_image != null) _image.Dispose(); }
+            base.Dispose(disposing);
+        }
+
         private static bool SkipDisabled { get { return false; } }
         protected override void OnClick(EventArgs e) { base.OnClick(e); if (!SkipDisabled) BeginSkip(); }
         protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); if (!SkipDisabled) BeginSkip(); }

@@ -292,8 +292,8 @@ namespace RalsaVik
                 base.WndProc(ref m);
                 try
                 {
-                    var sp = new Point((int)(short)(m.LParam.ToInt32() & 0xFFFF),
-                                       (int)(short)((m.LParam.ToInt32() >> 16) & 0xFFFF));
+                    var sp = new Point((int)(short)(m.LParam.ToInt64() & 0xFFFF),
+                                       (int)(short)((m.LParam.ToInt64() >> 16) & 0xFFFF));
                     var cp = PointToClient(sp);
                     var barRect = new Rectangle(0, 0, ClientSize.Width, ChromeBarH);
                     m.Result = (IntPtr)WindowHit.HitTest(this, cp, barRect);
@@ -1107,6 +1107,9 @@ namespace RalsaVik
                 {
                     try
                     {
+                        // 询问位置时用户可能在保存对话框里改了文件夹或文件名
+                        path = e.DownloadOperation.ResultFilePath;
+                        name = Path.GetFileName(path);
                         if (e.DownloadOperation.State == CoreWebView2DownloadState.Completed)
                             AddDown(name, url, path, true, null);
                         else if (e.DownloadOperation.State == CoreWebView2DownloadState.Interrupted)

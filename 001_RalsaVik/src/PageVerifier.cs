@@ -200,9 +200,9 @@ namespace RalsaVik
                 finally
                 {
                     Finish(_sb, _problems);
-                    // Deletion may fail while browser processes still hold the folder; the
-                    // leftover is ignored.
-                    try { Directory.Delete(_dataFolder, true); } catch { }
+                    // The view is disposed first so its browser processes let go of the folder;
+                    // a leftover is ignored.
+                    try { view.Dispose(); Directory.Delete(_dataFolder, true); } catch { }
                     Close();
                     // ExitThread ends the message loop started in Run so Main can return.
                     System.Windows.Forms.Application.ExitThread();

@@ -125,6 +125,7 @@ namespace Microsoft.Web.WebView2.Core
     {
         public string Uri { get; internal set; }
         public CoreWebView2DownloadState State { get; internal set; }
+        public string ResultFilePath { get; internal set; }
         public event EventHandler<object> StateChanged;
 
         internal void SetState(CoreWebView2DownloadState state)
@@ -292,7 +293,7 @@ namespace Microsoft.Web.WebView2.Core
             EventHandler<CoreWebView2DownloadStartingEventArgs> h = DownloadStarting;
             if (h != null) h(this, e);
             if (e.Cancel) { resp.Close(); return; }
-            string path = e.ResultFilePath;
+            string path = op.ResultFilePath = e.ResultFilePath;
             Worker(delegate
             {
                 CoreWebView2DownloadState end = CoreWebView2DownloadState.Completed;
