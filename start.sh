@@ -5,8 +5,8 @@ set -euo pipefail
 cd "$(dirname "$0")"
 what="${1:-}"; shift || true
 case "$what" in
-  browser) exe="001_RalsaVik/bin/Release/net48/薯条搜索.exe" ;;
-  setup) exe="002_GalteTorSetup/bin/Release/net48/薯条搜索2.0.8.exe" ;;
+  browser) exe="RalsaVik/bin/Release/net48/薯条搜索.exe" ;;
+  setup) exe="GalteTorSetup/bin/Release/net48/薯条搜索2.0.8.exe" ;;
   *) echo "usage: bash start.sh browser|setup [switches]" >&2; exit 2 ;;
 esac
 bash tools/setup-host.sh

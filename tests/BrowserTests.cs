@@ -11,7 +11,7 @@ namespace Tests
         static string CopyBrowser()
         {
             string dir = Helpers.TempDir();
-            Helpers.CopyTree(Helpers.Build("001_RalsaVik"), dir);
+            Helpers.CopyTree(Helpers.Build("RalsaVik"), dir);
             File.Delete(Path.Combine(dir, "app.log"));
             return dir;
         }

@@ -12,7 +12,7 @@ namespace Tests
     // S1–S3: the installer as users run it, and the rules of its install routine.
     public class SetupTests
     {
-        static string Setup { get { return Path.Combine(Helpers.Build("002_GalteTorSetup"), "薯条搜索2.0.8.exe"); } }
+        static string Setup { get { return Path.Combine(Helpers.Build("GalteTorSetup"), "薯条搜索2.0.8.exe"); } }
         static Type Installer { get { return Type.GetType("GalteTorSetup.Installer, 薯条搜索2.0.8", true); } }
 
         static bool Install(string dir, List<string> log)

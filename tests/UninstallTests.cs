@@ -10,7 +10,7 @@ namespace Tests
     {
         const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\薯条搜索";
 
-        static string Uninstaller { get { return Path.Combine(Helpers.Build("003_GalteTorUninstall"), "uninstall.exe"); } }
+        static string Uninstaller { get { return Path.Combine(Helpers.Build("GalteTorUninstall"), "uninstall.exe"); } }
 
         // A folder laid out as the installer leaves it, registered in HKCU.
         static string LayOut(string id)
@@ -18,7 +18,7 @@ namespace Tests
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "apps-" + id, "薯条搜索");
             Directory.CreateDirectory(Path.Combine(dir, "UserData"));
             Helpers.CopyFile(Uninstaller, Path.Combine(dir, "uninstall.exe"));
-            Helpers.CopyFile(Path.Combine(Helpers.Build("001_RalsaVik"), "薯条搜索.exe"), Path.Combine(dir, "薯条搜索.exe"));
+            Helpers.CopyFile(Path.Combine(Helpers.Build("RalsaVik"), "薯条搜索.exe"), Path.Combine(dir, "薯条搜索.exe"));
             File.WriteAllText(Path.Combine(dir, ".shutiao-install"), "installId=" + id + "\r\ninstallDir=" + dir + "\r\n");
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(UninstallKey))
             {
