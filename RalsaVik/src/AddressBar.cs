@@ -41,7 +41,7 @@ namespace RalsaVik {
 
         private void LayoutEdit() {
             try {
-                int pad = (int)12;
+                int pad = 12;
                 Edit.SetBounds(pad, (Height - Edit.PreferredHeight) / 2 + 1, Math.Max(20, Width - pad * 2), Edit.PreferredHeight);
             } catch { }
         }

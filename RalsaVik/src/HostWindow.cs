@@ -292,8 +292,8 @@ namespace RalsaVik
                 base.WndProc(ref m);
                 try
                 {
-                    var sp = new Point((int)(short)(m.LParam.ToInt64() & 0xFFFF),
-                                       (int)(short)((m.LParam.ToInt64() >> 16) & 0xFFFF));
+                    var sp = new Point((short)(m.LParam.ToInt64() & 0xFFFF),
+                                       (short)((m.LParam.ToInt64() >> 16) & 0xFFFF));
                     var cp = PointToClient(sp);
                     var barRect = new Rectangle(0, 0, ClientSize.Width, ChromeBarH);
                     m.Result = (IntPtr)WindowHit.HitTest(this, cp, barRect);
@@ -786,10 +786,7 @@ namespace RalsaVik
                 // 关硬件加速：WebView2 退回软件光栅（--disable-gpu），让毛玻璃 CSS 自己生效。
                 // 标题栏毛玻璃似乎不够毛，现在不用硬件加速后，就能和侧边栏一样的毛玻璃效果。
                 if (!_hwAccel)
-                {
-                    string sep = loaderArgs.Length > 0 ? loaderArgs + " " : "";
-                    loaderArgs = sep + "--disable-gpu";
-                }
+                    loaderArgs = (loaderArgs.Length > 0 ? loaderArgs + " " : "") + "--disable-gpu";
                 CoreWebView2EnvironmentOptions opts = null;
                 if (loaderArgs.Length > 0)
                 {
@@ -970,8 +967,8 @@ namespace RalsaVik
             {
                 UpdateNav();
                 SyncAddress();
-            PushChromeState();
-            if (!e.IsSuccess)
+                PushChromeState();
+                if (!e.IsSuccess)
                 {
                     Log.Write("nav fail: " + e.WebErrorStatus);
                     if (_status == null)
@@ -1410,10 +1407,9 @@ namespace RalsaVik
         {
             try
             {
-                string exe = Application.ExecutablePath;
                 SaveConfig();
                 _reallyExit = true;
-                Process.Start(exe);
+                Process.Start(Application.ExecutablePath);
                 Close();
             }
             catch (Exception ex) { Log.Write("restart failed: " + ex.Message); }
@@ -1461,8 +1457,7 @@ namespace RalsaVik
                 {
                     string u = _proxyServer;
                     if (u.IndexOf("://", StringComparison.Ordinal) < 0) u = "http://" + u;
-                    var wp = new WebProxy(u, true); // true = bypass local
-                    WebRequest.DefaultWebProxy = wp;
+                    WebRequest.DefaultWebProxy = new WebProxy(u, true); // true = bypass local
                     Log.Write("proxy: " + u);
                 }
                 else
@@ -1823,7 +1818,7 @@ namespace RalsaVik
             try
             {
                 NativeWin.ReleaseCapture();
-                NativeWin.SendMessage(Handle, 0x00A1, (IntPtr)2, IntPtr.Zero); // HTCAPTION
+                NativeWin.SendMessage(Handle, 0x00A1, (IntPtr)WindowHit.HTCAPTION, IntPtr.Zero); // WM_NCLBUTTONDOWN
             }
             catch { }
         }

@@ -176,8 +176,7 @@ namespace RalsaVik
                                 + "found:document.documentElement.outerHTML.indexOf('薯条搜索')>=0,"
                                 + "localStorageKeys:(function(){var a=[];try{for(var i=0;i<localStorage.length;i++){a.push(localStorage.key(i));}}catch(e){}return a;})()"
                                 + "});}catch(e){return 'ERR:'+e.message;}})()";
-                            string raw = await view.CoreWebView2.ExecuteScriptAsync(script);
-                            string res = raw;
+                            string res = await view.CoreWebView2.ExecuteScriptAsync(script);
                             _sb.AppendLine("dom probe   : " + Describe(res));
                             string title = JsonValue(res, "title");
                             if (string.IsNullOrEmpty(title)) _problems.Add("document.title is empty");

@@ -817,9 +817,9 @@ namespace GalteTorSetup
                 // CreateFromSignedFile reads the Authenticode signer of the executable's own file.
                 // An unsigned file usually throws, and the exception message is reported in that
                 // case.
-                string selfPathForSig = Assembly.GetExecutingAssembly().Location;
                 System.Security.Cryptography.X509Certificates.X509Certificate signerInfo =
-                    System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(selfPathForSig);
+                    System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(
+                        Assembly.GetExecutingAssembly().Location);
                 if (signerInfo != null)
                 {
                     sb.AppendLine("signer subject   : " + signerInfo.Subject);
