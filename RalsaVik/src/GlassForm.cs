@@ -71,12 +71,12 @@ namespace RalsaVik {
                 mi.cbSize = Marshal.SizeOf(typeof(MONITORINFO));
                 if (!GetMonitorInfo(mon, ref mi)) return false;
                 MINMAXINFO info = (MINMAXINFO)Marshal.PtrToStructure(lParam, typeof(MINMAXINFO));
-                RECT work = mi.rcWork, mon2 = mi.rcMonitor;
+                RECT work = mi.rcWork, monitor = mi.rcMonitor;
                 // ptMaxPosition is relative to the monitor origin, not the virtual screen. With
                 // the taskbar on the left at 48 px, x becomes 48 and not the absolute screen
                 // coordinate.
-                info.ptMaxPosition.x = work.left - mon2.left;
-                info.ptMaxPosition.y = work.top - mon2.top;
+                info.ptMaxPosition.x = work.left - monitor.left;
+                info.ptMaxPosition.y = work.top - monitor.top;
                 info.ptMaxSize.x = work.right - work.left;
                 info.ptMaxSize.y = work.bottom - work.top;
                 info.ptMinTrackSize.x = minTrack.Width;
@@ -364,9 +364,9 @@ namespace RalsaVik {
                 using (SolidBrush hintBrush = new SolidBrush(Color.FromArgb(120, 200, 220, 245))) {
                     float left = Math.Max(16f, w * 0.022f), cy = blockY + barH / 2f;
                     SizeF ts = g.MeasureString("薯条搜索", titleFont);
-                    float tasY = cy - ts.Height / 2f;
-                    g.DrawString("薯条搜索", titleFont, titleBrush, left - 2f, tasY);
-                    using (Pen rule = new Pen(Gold, 2.4f)) g.DrawLine(rule, left, tasY + ts.Height - 3f, left + 90f, tasY + ts.Height - 3f);
+                    float titleY = cy - ts.Height / 2f;
+                    g.DrawString("薯条搜索", titleFont, titleBrush, left - 2f, titleY);
+                    using (Pen rule = new Pen(Gold, 2.4f)) g.DrawLine(rule, left, titleY + ts.Height - 3f, left + 90f, titleY + ts.Height - 3f);
                     string en = "FRENCH FRIES SEARCH  ·  v2.0.8";
                     SizeF es = g.MeasureString(en, enFont);
                     g.DrawString(en, enFont, enBrush, left + ts.Width + 10f, cy - es.Height / 2f - 1f);

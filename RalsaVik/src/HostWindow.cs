@@ -666,8 +666,7 @@ namespace RalsaVik
             {
                 if (_side == null || _side.Visible) return;
                 if (_darkUI) return;   // 暗色侧栏是纯色卡，不需要抓屏
-                Bitmap bl = GlassBackdrop.Capture(this, _side.Bounds, 6, 3);
-                _side.SetBackdrop(bl);
+                _side.SetBackdrop(GlassBackdrop.Capture(this, _side.Bounds, 6, 3));
             }
             catch { /* 抓取失败不影响显示，侧栏仍用纯玻璃底色 */ }
         }
@@ -1043,8 +1042,8 @@ namespace RalsaVik
             {
                 int i = _histList.SelectedIndex;
                 if (i < 0) return;
-                int list = _history.Count - 1 - i;
-                if (list >= 0 && list < _history.Count) Nav(_history[list].Url, "history");
+                int index = _history.Count - 1 - i;
+                if (index >= 0 && index < _history.Count) Nav(_history[index].Url, "history");
             }
             catch { }
         }
@@ -1055,9 +1054,9 @@ namespace RalsaVik
             {
                 int i = _downList.SelectedIndex;
                 if (i < 0) return;
-                int list = _downloads.Count - 1 - i;
-                if (list < 0 || list >= _downloads.Count) return;
-                var de = _downloads[list];
+                int index = _downloads.Count - 1 - i;
+                if (index < 0 || index >= _downloads.Count) return;
+                var de = _downloads[index];
                 if (de.Success && File.Exists(de.SavePath))
                     Process.Start("explorer.exe", "/select,\"" + de.SavePath + "\"");
             }

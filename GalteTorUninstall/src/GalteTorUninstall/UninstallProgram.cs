@@ -187,10 +187,10 @@ namespace GalteTorUninstall
                         object iv = uk.GetValue("InstallLocation");
                         if (iv != null)
                         {
-                            string dir2 = Convert.ToString(iv);
+                            string location = Convert.ToString(iv);
                             // The registry path is used only if it still exists on disk. Otherwise
                             // the code falls back to the exe folder even without a marker.
-                            if (!string.IsNullOrEmpty(dir2) && System.IO.Directory.Exists(dir2)) { return dir2.TrimEnd('\\'); }
+                            if (!string.IsNullOrEmpty(location) && System.IO.Directory.Exists(location)) { return location.TrimEnd('\\'); }
                         }
                     }
                 }
@@ -235,11 +235,11 @@ namespace GalteTorUninstall
                 System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Downloads"),
                 System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "OneDrive")
             };
-            foreach (string protected_ in protect)
+            foreach (string protectedPath in protect)
             {
-                if (string.IsNullOrEmpty(protected_)) { continue; }
+                if (string.IsNullOrEmpty(protectedPath)) { continue; }
                 string protectedFull;
-                try { protectedFull = System.IO.Path.GetFullPath(protected_).TrimEnd('\\'); }
+                try { protectedFull = System.IO.Path.GetFullPath(protectedPath).TrimEnd('\\'); }
                 catch { continue; }
                 // Only an exact match is rejected here. A direct child of a personal folder is
                 // caught by the next loop.
@@ -277,14 +277,14 @@ namespace GalteTorUninstall
                         return "目标位于个人目录内，可能是你存放个人文件的位置：" + srFull;
                     }
                     // 父目录与个人目录同名（如其他位置的 Downloads 文件夹）
-                    string parentName = System.IO.Path.GetFileName(srFull);
-                    string pParent = System.IO.Path.GetDirectoryName(parent);
+                    string rootName = System.IO.Path.GetFileName(srFull);
+                    string grandParent = System.IO.Path.GetDirectoryName(parent);
                     // This also rejects a parent that only shares the name of a personal folder,
                     // even on another drive. For example D:\Data\Downloads\App matches the
                     // Downloads entry.
-                    if (!string.IsNullOrEmpty(pParent) && !string.IsNullOrEmpty(parentName)
+                    if (!string.IsNullOrEmpty(grandParent) && !string.IsNullOrEmpty(rootName)
                         && string.Equals(System.IO.Path.GetFileName(
-                            parent.TrimEnd('\\')), parentName,
+                            parent.TrimEnd('\\')), rootName,
                         StringComparison.OrdinalIgnoreCase))
                     {
                         return "目标位于个人目录同级路径内：" + srFull;
