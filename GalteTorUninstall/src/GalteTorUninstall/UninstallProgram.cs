@@ -36,8 +36,7 @@ namespace GalteTorUninstall
             bool silent = false;
             // Any argument anywhere in the list turns on silent mode, and the match ignores case.
             // Unknown arguments are ignored.
-            int si;
-            for (si = 0; si < args.Length; si = si + 1)
+            for (int si = 0; si < args.Length; si++)
             {
                 if (string.Equals(args[si], "/S", System.StringComparison.OrdinalIgnoreCase)
                     || string.Equals(args[si], "/silent", System.StringComparison.OrdinalIgnoreCase)) { silent = true; }
@@ -116,8 +115,7 @@ namespace GalteTorUninstall
             // The app is matched by image name and ended with its process tree (/t), so only the
             // WebView2 processes it started go with it; other apps' WebView2 processes are left.
             string[] names = new string[] { "薯条搜索.exe" };
-            int i;
-            for (i = 0; i < names.Length; i = i + 1)
+            for (int i = 0; i < names.Length; i++)
             {
                 try
                 {
@@ -154,8 +152,7 @@ namespace GalteTorUninstall
 
         private static bool IsOwnEntry(string name)
         {
-            int i;
-            for (i = 0; i < AllowedEntries.Length; i = i + 1)
+            for (int i = 0; i < AllowedEntries.Length; i++)
             {
                 // An entry ending in "." is a prefix, so "Microsoft.Web.WebView2." covers every file
                 // that starts with it. Any other entry must be the whole name, so a user's "core2"
@@ -361,13 +358,12 @@ namespace GalteTorUninstall
                 string[] entries = System.IO.Directory.GetFileSystemEntries(full);
                 StringBuilder foreign = new StringBuilder();
                 int foreignCount = 0;
-                int i;
-                for (i = 0; i < entries.Length; i = i + 1)
+                for (int i = 0; i < entries.Length; i++)
                 {
                     string n = System.IO.Path.GetFileName(entries[i]);
                     if (!IsOwnEntry(n))
                     {
-                        foreignCount = foreignCount + 1;
+                        foreignCount++;
                         // This caps the listed names at roughly 120 characters so the message box
                         // stays readable. The count still covers every entry.
                         if (foreign.Length < 120) { foreign.Append(n).Append(' '); }
@@ -427,10 +423,9 @@ namespace GalteTorUninstall
             // This refuses to delete anything when the gate gave a reason, whatever the caller
             // does.
             if (preBlocked != null) { return false; }
-            int attempt;
             // There are up to 6 whole-tree attempts 500 ms apart, about 3 seconds in total, to
             // wait out handles that are closing.
-            for (attempt = 1; attempt <= 6; attempt = attempt + 1)
+            for (int attempt = 1; attempt <= 6; attempt++)
             {
                 try
                 {
@@ -447,7 +442,7 @@ namespace GalteTorUninstall
             {
                 string[] files = System.IO.Directory.GetFiles(dir);
                 int i;
-                for (i = 0; i < files.Length; i = i + 1)
+                for (i = 0; i < files.Length; i++)
                 {
                     // Read-only files make File.Delete throw, so attributes are reset first. A
                     // file that fails is skipped and left for the fallback.
@@ -455,7 +450,7 @@ namespace GalteTorUninstall
                     catch { }
                 }
                 string[] subs = System.IO.Directory.GetDirectories(dir);
-                for (i = 0; i < subs.Length; i = i + 1)
+                for (i = 0; i < subs.Length; i++)
                 {
                     try { DeleteTreeBestEffort(subs[i]); }
                     catch { }
@@ -482,13 +477,13 @@ namespace GalteTorUninstall
             {
                 string[] files = System.IO.Directory.GetFiles(dir);
                 int i;
-                for (i = 0; i < files.Length; i = i + 1)
+                for (i = 0; i < files.Length; i++)
                 {
                     try { System.IO.File.SetAttributes(files[i], System.IO.FileAttributes.Normal); System.IO.File.Delete(files[i]); }
                     catch { }
                 }
                 string[] subs = System.IO.Directory.GetDirectories(dir);
-                for (i = 0; i < subs.Length; i = i + 1)
+                for (i = 0; i < subs.Length; i++)
                 {
                     DeleteTreeBestEffort(subs[i]);
                 }
@@ -613,8 +608,7 @@ namespace GalteTorUninstall
                     System.Environment.GetFolderPath(System.Environment.SpecialFolder.Programs),
                     System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonPrograms)
                 };
-                int i;
-                for (i = 0; i < roots.Length; i = i + 1)
+                for (int i = 0; i < roots.Length; i++)
                 {
                     if (string.IsNullOrEmpty(roots[i])) { continue; }
                     // The trailing backslash stops a sibling folder that starts with the same name
