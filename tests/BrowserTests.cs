@@ -5,7 +5,8 @@ using Xunit;
 
 namespace Tests
 {
-    // B1–B3 as the exe runs; B4–B6 through HostWindow in this process.
+    // Start, /verify and /noweb as the exe runs; navigation, history and downloads through HostWindow in
+    // this process.
     public class BrowserTests
     {
         static string CopyBrowser()
@@ -30,7 +31,7 @@ namespace Tests
         }
 
         [Fact]
-        public void B1_StartFallsBackToTheNativeToolbar()
+        public void StartFallsBackToTheNativeToolbar()
         {
             string text = RunUntilLogged("", "native chrome restored");
             Assert.Contains("native chrome restored", text);
@@ -39,7 +40,7 @@ namespace Tests
         }
 
         [Fact]
-        public void B2_VerifyWritesItsReportNamingTheFailedNavigation()
+        public void VerifyWritesItsReportNamingTheFailedNavigation()
         {
             string dir = CopyBrowser();
             using (var p = Helpers.Start(Path.Combine(dir, "薯条搜索.exe"), "/verify report.txt", dir))
@@ -50,13 +51,13 @@ namespace Tests
         }
 
         [Fact]
-        public void B3_NoWebDrawsTheShellWithTheSidebar()
+        public void NoWebDrawsTheShellWithTheSidebar()
         {
             Assert.Contains("noweb: side=True", RunUntilLogged("/noweb /side", "noweb: side=True"));
         }
 
         [Fact]
-        public void B4_B5_AddressBackForwardHomeAndHistory()
+        public void AddressBackForwardHomeAndHistory()
         {
             var b = Browser.Open();
             using (var site = Site.Pages())
@@ -84,7 +85,7 @@ namespace Tests
         }
 
         [Fact]
-        public void B6_DownloadWithAskOffLandsInTheChosenFolderAndTheList()
+        public void DownloadWithAskOffLandsInTheChosenFolderAndTheList()
         {
             string folder = Helpers.TempDir();
             var b = Browser.Open();

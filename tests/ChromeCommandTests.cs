@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    // B8, B9, B11, B12: the commands chrome.html posts, as WebChrome hands them to HostWindow.
+    // Settings, privacy notice and tray: the commands chrome.html posts, as WebChrome hands them to HostWindow.
     public class ChromeCommandTests
     {
         [Fact]

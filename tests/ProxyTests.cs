@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    // B10: the proxy jobs, with the sing-box stand-in where CoreInstaller puts the real core.
+    // The proxy settings, with the sing-box stand-in where CoreInstaller puts the real core.
     public class ProxyTests
     {
         static string SingBox { get { return Path.Combine(Helpers.Build("stubs/sing-box"), "sing-box.exe"); } }

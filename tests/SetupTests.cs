@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    // S1–S3: the installer as users run it, and the rules of its install routine.
+    // The installer as users run it (/selftest, the wizard, /silent), and the rules of its install routine.
     public class SetupTests
     {
         static string Setup { get { return Path.Combine(Helpers.Build("GalteTorSetup"), "薯条搜索2.0.8.exe"); } }
@@ -21,7 +21,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S1_SelfTestPassesItsResourceAndPayloadChecks()
+        public void SelfTestPassesItsResourceAndPayloadChecks()
         {
             string dir = Helpers.TempDir();
             using (var p = Helpers.Start(Setup, "/selftest report.txt", dir))
@@ -33,7 +33,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S2_WizardInstallsThroughItsOwnButtons()
+        public void WizardInstallsThroughItsOwnButtons()
         {
             // Mono's WinForms serves one UI thread in a process: the wizard shows on the browser's (see Browser).
             string dir = Path.Combine(Helpers.TempDir(), "薯条搜索");
@@ -63,7 +63,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S3_SilentInstallStartsTheBrowserAndItsUninstallerRemovesItAll()
+        public void SilentInstallStartsTheBrowserAndItsUninstallerRemovesItAll()
         {
             string home = Helpers.TempDir();
             string dir = Path.Combine(home, ".local", "share", "Programs", "薯条搜索");

@@ -5,7 +5,8 @@ using Xunit;
 
 namespace Tests
 {
-    // U1, U2: the uninstaller as users run it (mono <folder>/uninstall.exe), HOME in a temp folder (test.sh).
+    // The uninstaller as users run it (mono <folder>/uninstall.exe), removing or refusing a folder; HOME in a
+    // temp folder (test.sh).
     public class UninstallTests
     {
         const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\薯条搜索";
@@ -36,7 +37,7 @@ namespace Tests
         }
 
         [Fact]
-        public void U1_SilentUninstallRemovesFolderAndRegistryEntry()
+        public void SilentUninstallRemovesFolderAndRegistryEntry()
         {
             string dir = LayOut(Guid.NewGuid().ToString());
             using (var p = Helpers.Start(Path.Combine(dir, "uninstall.exe"), "/S", dir))
@@ -46,7 +47,7 @@ namespace Tests
         }
 
         [Fact]
-        public void U2_RefusedFolderIsLeftWholeAndTheReasonLogged()
+        public void RefusedFolderIsLeftWholeAndTheReasonLogged()
         {
             string dir = LayOut(Guid.NewGuid().ToString());
             File.WriteAllText(Path.Combine(dir, "notes.txt"), "mine");
